@@ -1,0 +1,10 @@
+namespace Keysight.BenchVue.Common.Locator
+{
+    public enum AssemblyResolveType
+    {
+        Auto,
+        UserPrompt,
+        EnvironmentVariable,
+        Directory
+    }
+}
