@@ -20,7 +20,7 @@ namespace Keysight.BenchVue.Common.Locator
             string serviceProcessFileName = serviceProcess.MainModule.FileName;
 
             // Breakup the string or do whatever is necessary here
-            string installDir = Path.Combine(serviceProcessFileName, "..\\..\\");
+            string installDir = Path.Combine(Path.GetDirectoryName(serviceProcessFileName), "..\\..\\");
 
             return installDir;
         }
@@ -38,7 +38,7 @@ namespace Keysight.BenchVue.Common.Locator
         }
         public static bool IsBenchVueServiceProcessRunning()
         {
-            return false;
+            return GetBenchVueServiceProcess() != null;
         }
 
         public static Process GetBenchVueShellProcess()
