@@ -917,9 +917,9 @@ namespace Keysight.BenchVue.Common.Locator
                                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                                 {
                                     if (!string.IsNullOrEmpty(dlg.SelectedPath) &&
-                                         File.Exists(dlg.SelectedPath))
+                                         Directory.Exists(dlg.SelectedPath))
                                     {
-                                        this.BenchVueDirectoryFullPath = Path.GetDirectoryName(dlg.SelectedPath);
+                                        this.BenchVueDirectoryFullPath = dlg.SelectedPath;
                                         break;
                                     }
                                 }
@@ -1306,7 +1306,7 @@ namespace Keysight.BenchVue.Common.Locator
                     for (int i = 0; i < path.Length; i++)
                     {
                         i = path.IndexOf(Path.DirectorySeparatorChar, i);
-                        if (i <= 0) { i = path.Length; }
+                        if (i < 0) { i = path.Length; }
                         assembledPath = path.Substring(0, i);
                         string[] splitPath = assembledPath.Split(Path.DirectorySeparatorChar);
 
