@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Keysight.BenchVue.Common.Locator;
 using Xunit;
 
 namespace Keysight.BenchVue.Common.Locator.Tests
