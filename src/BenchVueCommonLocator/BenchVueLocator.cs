@@ -117,6 +117,10 @@ namespace Keysight.BenchVue.Common.Locator
 
                 LightLog.Filename = LogFilename;
                 Log("-------------- Locator OnStartup -----------------");
+                if ((commandLineArgs != null) && GetCommandLineArgMap(commandLineArgs).TryGetValue("ConfigFilename".ToLowerInvariant(), out string configFilename))
+                {
+                    ConfigFilename = configFilename;
+                }
                 ReadConfigFile();
                 ParseCommandLineArguments(commandLineArgs);
                 Log("BenchVueVersion: " + this.BenchVueVersion);
@@ -924,6 +928,7 @@ namespace Keysight.BenchVue.Common.Locator
                                     }
                                 }
                             }
+                            FallbackOnAssemblyResolve();
                         }
                         catch (Exception ex)
                         {
@@ -1166,6 +1171,10 @@ namespace Keysight.BenchVue.Common.Locator
             if ((index >= 0) && (index < (AssemblyResolveFallbackOrder.Length)))
             {
                 this.AssemblyResolveType = AssemblyResolveFallbackOrder[index];
+            }
+            else
+            {
+                IsResolveTypeValid = false;
             }
         }
         public void AddLocalAssemblyDirectory(string directory)

@@ -12,7 +12,7 @@ namespace Keysight.BenchVue.Common.Locator.Tests
         public void WriteLog(string message, params object[] args) { Log(message, args); }
         public void ReadConfig() { ReadConfigFile(); }
         public void ParseArguments(params string[] args) { ParseCommandLineArguments(args); }
-        public void Fallback() { FallbackOnAssemblyResolve(); }
+        public bool Fallback() { FallbackOnAssemblyResolve(); return IsResolveTypeValid; }
         public string SearchService(string path) { return SearchForBenchVueServiceFromPath(path); }
         public void Walk(params string[] searchPaths) { AssemblySearchPaths = searchPaths; WalkAssemblyFolders(); }
         public AssemblyInfo Resolve(string name) { return ResolveAssembly(name); }
@@ -88,14 +88,14 @@ namespace Keysight.BenchVue.Common.Locator.Tests
         }
 
         [Fact]
-        public void FallbackMovesToNextResolveTypeAndStaysAtLast()
+        public void FallbackMovesToNextResolveTypeAndEndsAfterLast()
         {
             var locator = new TestLocator();
-            locator.Fallback();
+            Assert.True(locator.Fallback());
             Assert.Equal(AssemblyResolveType.Directory, locator.AssemblyResolveType);
 
             locator.AssemblyResolveType = AssemblyResolveType.UserPrompt;
-            locator.Fallback();
+            Assert.False(locator.Fallback());
             Assert.Equal(AssemblyResolveType.UserPrompt, locator.AssemblyResolveType);
 
             locator.AssemblyResolveType = AssemblyResolveType.EnvironmentVariable;
