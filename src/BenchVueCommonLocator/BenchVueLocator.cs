@@ -69,7 +69,7 @@ namespace Keysight.BenchVue.Common.Locator
             Assembly entryAssembly = Assembly.GetEntryAssembly();
             if (entryAssembly != null)
             {
-                string logFilename = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location) + ".Locator.log";
+                string logFilename = Path.GetFileNameWithoutExtension(entryAssembly.Location) + ".Locator.log";
                 LogFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Keysight\\BenchVue\\Logs", logFilename);
             }
         }
@@ -314,8 +314,7 @@ namespace Keysight.BenchVue.Common.Locator
                 else if (trimeArg.StartsWith("-"))
                 {
                     var key = trimeArg.TrimStart('-').ToLowerInvariant();
-                    string value = null;
-                    value = GetValueFromNextArgument(args, i);
+                    string value = GetValueFromNextArgument(args, i);
                     if (!string.IsNullOrEmpty(value))
                     {
                         if (!map.ContainsKey(key))
@@ -480,7 +479,6 @@ namespace Keysight.BenchVue.Common.Locator
                         {
                             object[] dirs = (object[])keyValuePairs["LocalAssemblyDirectories"];
                             ClearLocalAssemblyDirectories();
-                            var list = new List<string>();
                             foreach (object item in dirs)
                             {
                                 var dir = (string)item;
@@ -586,7 +584,7 @@ namespace Keysight.BenchVue.Common.Locator
                 {
                     CheckExeVersion(exePath);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     Log("Error checking the exe version.");
                 }
@@ -1094,7 +1092,7 @@ namespace Keysight.BenchVue.Common.Locator
                     LightLog.Log(msg);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Ignore
             }
