@@ -305,15 +305,15 @@ namespace Keysight.BenchVue.Common.Locator
             {
                 string arg = args[i];
 
-                string trimeArg = arg.Trim();
-                if ((trimeArg.StartsWith("{")) ||
-                    ((trimeArg.StartsWith("\"")) && ((trimeArg.Length > 1) && (trimeArg[1] == '{'))))
+                string trimmedArg = arg.Trim();
+                if ((trimmedArg.StartsWith("{")) ||
+                    ((trimmedArg.StartsWith("\"")) && ((trimmedArg.Length > 1) && (trimmedArg[1] == '{'))))
                 {
                     // Probably a resolver function.  Skip it.
                 }
-                else if (trimeArg.StartsWith("-"))
+                else if (trimmedArg.StartsWith("-"))
                 {
-                    var key = trimeArg.TrimStart('-').ToLowerInvariant();
+                    var key = trimmedArg.TrimStart('-').ToLowerInvariant();
                     string value = GetValueFromNextArgument(args, i);
                     if (!string.IsNullOrEmpty(value))
                     {
@@ -336,15 +336,15 @@ namespace Keysight.BenchVue.Common.Locator
             {
                 string arg = args[i];
 
-                string trimeArg = arg.Trim();
-                if ((trimeArg.StartsWith("{")) ||
-                    ((trimeArg.StartsWith("\"")) && ((trimeArg.Length > 1) && (trimeArg[1] == '{'))))
+                string trimmedArg = arg.Trim();
+                if ((trimmedArg.StartsWith("{")) ||
+                    ((trimmedArg.StartsWith("\"")) && ((trimmedArg.Length > 1) && (trimmedArg[1] == '{'))))
                 {
                     // Probably a resolver function.  Skip it.
                 }
-                else if (trimeArg.StartsWith("-"))
+                else if (trimmedArg.StartsWith("-"))
                 {
-                    var actualKey = trimeArg.TrimStart('-');
+                    var actualKey = trimmedArg.TrimStart('-');
                     string actualValue = null;
                     if (actualKey == key)
                     {
@@ -1257,8 +1257,8 @@ namespace Keysight.BenchVue.Common.Locator
             }
             if (Directory.Exists(path) && !ignore)
             {
-                var paths = Directory.GetFiles(path);
-                foreach (var item in paths)
+                var files = Directory.GetFiles(path);
+                foreach (var item in files)
                 {
                     string ext = Path.GetExtension(item).ToLowerInvariant();
                     if (ext == ".exe" || ext == ".dll")
@@ -1283,12 +1283,12 @@ namespace Keysight.BenchVue.Common.Locator
 
                 }
 
-                var paths2 = Directory.GetDirectories(path);
-                foreach (var path2 in paths2)
+                var subDirectories = Directory.GetDirectories(path);
+                foreach (var subDirectory in subDirectories)
                 {
                     try
                     {
-                        DoWalkAssemblyFolderRecursive(path2);
+                        DoWalkAssemblyFolderRecursive(subDirectory);
                     }
                     catch (Exception ex)
                     {
@@ -1303,12 +1303,12 @@ namespace Keysight.BenchVue.Common.Locator
             //Determine BenchVue version by examining the path.
             string benchVueVersion = null;
 
-            string[] paths = new string[] { "common", "internal" };
-            foreach (var path2 in paths)
+            string[] folderNames = new string[] { "common", "internal" };
+            foreach (var folderName in folderNames)
             {
-                if (path.ToLowerInvariant().Contains(path2))
+                if (path.ToLowerInvariant().Contains(folderName))
                 {
-                    bool foundPath2 = false;
+                    bool foundFolderName = false;
                     string assembledPath = "";
                     for (int i = 0; i < path.Length; i++)
                     {
@@ -1319,7 +1319,7 @@ namespace Keysight.BenchVue.Common.Locator
 
                         if (splitPath != null)
                         {
-                            if (foundPath2 == true)
+                            if (foundFolderName == true)
                             {
                                 var attributes = File.GetAttributes(assembledPath);
                                 if ((attributes & FileAttributes.Directory) != 0)
@@ -1331,16 +1331,16 @@ namespace Keysight.BenchVue.Common.Locator
                                 else
                                 {
                                     //It isn't a folder. Keep looking.
-                                    foundPath2 = false;
+                                    foundFolderName = false;
                                 }
                             }
                         }
 
                         if (splitPath != null)
                         {
-                            if (splitPath.Last().ToLowerInvariant() == path2)
+                            if (splitPath.Last().ToLowerInvariant() == folderName)
                             {
-                                foundPath2 = true;
+                                foundFolderName = true;
                             }
                         }
                     }
