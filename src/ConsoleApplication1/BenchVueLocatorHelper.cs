@@ -27,7 +27,7 @@ namespace Keysight.BenchVue.Common.Locator
         #region Constants
 
         public const string KeysightSoftwareRegistryPath = @"SOFTWARE\Keysight"; // the Keysight registry path
-        public const string BenchViewRegistryNode = "BenchVue"; // the registry node where keysight installs its Shell
+        public const string BenchVueRegistryNode = "BenchVue"; // the registry node where keysight installs its Shell
         public const string BenchApplicationPluginsRegistryNode = "ApplicationPlugins"; // the registry node for the application plugins
         public const string BenchConnectivityServiceRegistryNode = "ConnectivityService"; // the registry node where keysight installs its connectivity service
         public const string InstallLocationRegistryValue = "InstallLocation";  // the registry value where the installation location is stored
@@ -60,7 +60,7 @@ namespace Keysight.BenchVue.Common.Locator
                     Microsoft.Win32.RegistryKey key = localMachine.OpenSubKey(KeysightSoftwareRegistryPath, false);
                     if (key != null)
                     {
-                        regKey = key.OpenSubKey(BenchViewRegistryNode, false);
+                        regKey = key.OpenSubKey(BenchVueRegistryNode, false);
                     }
                 }
                 catch { }
